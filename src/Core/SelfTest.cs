@@ -179,14 +179,14 @@ public static class SelfTest
             string partPath = storeB.PartPath(tid);
             Directory.CreateDirectory(Path.GetDirectoryName(partPath)!);
             // Seeds B's partial file with the first 40,000 of 100,000 bytes, so upload-status must
-            // report received=40000 and the following upload only has to send the remaining
+            // report size=40000 and the following upload only has to send the remaining
             // 60,000.
             File.WriteAllBytes(partPath, big.AsSpan(0, 40_000).ToArray());
             var st = await clientV2.SendAsync(WithHeaders(new HttpRequestMessage(HttpMethod.Get, "/api/upload-status"),
                 outTokenB, "resume.bin", tid, big.Length));
             var stBody = await st.Content.ReadAsStringAsync();
             var stObj = JsonDocument.Parse(stBody).RootElement;
-            check("upload-status received 40000", stObj.GetProperty("received").GetInt64() == 40000, stObj.GetRawText());
+            check("upload-status size 40000", stObj.GetProperty("size").GetInt64() == 40000, stObj.GetRawText());
             // The 0 and 1 arguments are passed as they stand for a single-file upload.
             await PeerClient.UploadFile(clientV2, outTokenB, storeB.Settings.PcId, f4, 0, 1);
             var resumed = Directory.GetFiles(storeB.FolderOf(deviceB!)).FirstOrDefault(p => Path.GetFileName(p).StartsWith("resume"));

@@ -101,10 +101,11 @@ public sealed class ShareServer : IAsyncDisposable
             if (!Codes.Equal(req.Code, Code))
             {
                 // When the IP is not in the guard table, g is default and counts from zero; the
-                // fifth failure locks that IP for two minutes and also rotates the code.
+                // fifth failure locks that IP for two minutes, rotates the code and already
+                // answers 429, so the page tells the user to wait.
                 var fails = g.Fails + 1;
                 _guard[ip] = (fails, fails >= 5 ? DateTime.Now.AddMinutes(2) : DateTime.MinValue);
-                if (fails >= 5) RotateCode();
+                if (fails >= 5) { RotateCode(); return Results.Json(new { error = "too_many" }, statusCode: 429); }
                 return Results.Json(new { error = "wrong_code" }, statusCode: 401);
             }
             // A correct code clears the failure count for this IP.
@@ -114,7 +115,7 @@ public sealed class ShareServer : IAsyncDisposable
             // phone reports is used instead.
             var host = ctx.Connection.RemoteIpAddress?.MapToIPv4().ToString();
             var sendHost = !string.IsNullOrEmpty(host) && host != "127.0.0.1" ? host : req.RecvHost?.Trim();
-            var token = _store.Pair(req.DeviceId, req.Name ?? "جهاز", req.Platform ?? "", sendHost, req.RecvPort, req.ReverseToken, req.Proto);
+            var token = _store.Pair(req.DeviceId, req.DeviceName ?? "جهاز", req.Platform ?? "", sendHost, req.RecvPort, req.ReverseToken, req.Proto);
             // Pair has just stored the hash of this token, so the lookup finds the device.
             var device = _store.ByToken(token)!;
             // Each code pairs one device only.
@@ -299,7 +300,7 @@ public sealed class ShareServer : IAsyncDisposable
     private sealed class PairReq
     {
         public string? Code { get; set; }
-        public string? Name { get; set; }
+        public string? DeviceName { get; set; }
         public string? DeviceId { get; set; }
         public string? Platform { get; set; }
         public int Proto { get; set; }

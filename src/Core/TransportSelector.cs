@@ -195,7 +195,7 @@ public static class Usb
                     Name = root.TryGetProperty("name", out var vN) ? vN.GetString() ?? phone : phone,
                     Host = phone,
                     Port = port,
-                    Ver = root.TryGetProperty("ver", out var vV) ? vV.GetString() ?? "" : "",
+                    Ver = root.TryGetProperty("version", out var vV) ? vV.GetString() ?? "" : "",
                     Proto = root.TryGetProperty("proto", out var vP) && vP.TryGetInt32(out var pv) ? pv : 1,
                     Via = Via,
                 });
