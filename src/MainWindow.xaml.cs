@@ -228,10 +228,19 @@ namespace SelnoMex
         private void SaveScreenshot(string theme)
         {
             Directory.CreateDirectory(App.ScreenshotDir!);
+            double w = Root.ActualWidth, h = Root.ActualHeight;
+            var shot = new DrawingVisual();
+            using (var dc = shot.RenderOpen())
+            {
+                // Root inherits right-to-left from the window, whose mirror transform sits above
+                // it; the same mirror is pushed here so the picture reads as the screen does.
+                dc.PushTransform(new MatrixTransform(-1, 0, 0, 1, w, 0));
+                dc.DrawRectangle(new VisualBrush(Root) { Viewbox = new Rect(0, 0, w, h), ViewboxUnits = BrushMappingMode.Absolute }, null, new Rect(0, 0, w, h));
+            }
             var dpi = VisualTreeHelper.GetDpi(this);
-            var bmp = new RenderTargetBitmap((int)Math.Ceiling(Root.ActualWidth * dpi.DpiScaleX), (int)Math.Ceiling(Root.ActualHeight * dpi.DpiScaleY),
+            var bmp = new RenderTargetBitmap((int)Math.Ceiling(w * dpi.DpiScaleX), (int)Math.Ceiling(h * dpi.DpiScaleY),
                 dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32);
-            bmp.Render(Root);
+            bmp.Render(shot);
             var png = new PngBitmapEncoder();
             png.Frames.Add(BitmapFrame.Create(bmp));
             using var fs = File.Create(Path.Combine(App.ScreenshotDir!, $"main-{theme}.png"));
