@@ -203,10 +203,11 @@ public sealed class ShareServer : IAsyncDisposable
                 // upload then loses its temp file, while a resumable part keeps what arrived.
                 if (ctx.Request.ContentLength is long cl && offset + cl != written)
                     throw new IOException("incomplete");
-                // Stopping short of the announced total is not an error: the part stays put and
-                // the client resumes from the returned size, e.g. 4 MB of a 10 MB file.
+                // Stopping short of the announced total is not an error for a resumable part: it
+                // stays put and the client resumes from the returned size, e.g. 4 MB of a 10 MB
+                // file. A fresh upload has no id to resume by, so it fails and loses its temp file.
                 if (expected is long e && written < e)
-                    return Results.Json(new { ok = true, size = written, partial = true });
+                    return resume ? Results.Json(new { ok = true, size = written, partial = true }) : throw new IOException("incomplete");
 
                 var folder = _store.FolderOf(d);
                 // The final name is picked only after all bytes arrived, so a partial upload never
@@ -214,7 +215,9 @@ public sealed class ShareServer : IAsyncDisposable
                 var finalPath = SafeName.Unique(folder, name);
                 Directory.CreateDirectory(folder);
                 File.Move(part, finalPath, true);
-                d.Files++; d.Bytes += written; d.LastSeen = DateTime.Now;
+                // Parallel uploads from one device share its Device object, so the counts are
+                // updated under its lock.
+                lock (d) { d.Files++; d.Bytes += written; d.LastSeen = DateTime.Now; }
                 _store.Save();
                 Touched?.Invoke();
                 FileReceived?.Invoke(new Received(DateTime.Now, d.Name, Path.GetFileName(finalPath), finalPath, written));

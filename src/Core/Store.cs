@@ -143,9 +143,9 @@ public sealed class Store
                 var f = UniqueFolder(d.Name, d);
                 var src = Path.Combine(Settings.RootFolder, d.Folder);
                 var dst = Path.Combine(Settings.RootFolder, f);
-                // The device keeps its old folder unless the move succeeds; an existing target is
-                // not merged.
-                try { if (Directory.Exists(src) && !Directory.Exists(dst)) Directory.Move(src, dst); d.Folder = f; } catch { }
+                // The device keeps its old folder unless the move succeeds or there is nothing to
+                // move; an existing target is not merged.
+                try { if (!Directory.Exists(dst)) { if (Directory.Exists(src)) Directory.Move(src, dst); d.Folder = f; } } catch { }
             }
         }
         Save();

@@ -46,15 +46,23 @@ public class CoreTests
     }
 
     [Fact]
-    public void StoreRepairRotatesTokenAndIgnoresCorruptDevices()
+    public void StoreRepairRotatesTokenRenameKeepsFolderAndIgnoresCorruptDevices()
     {
         var dir = TempDir();
         var store = new Store(dir, Path.Combine(dir, "root"));
         var first = store.Pair("phone", "هاتف", "web");
         var second = store.Pair("phone", "هاتف", "web");
         Assert.Null(store.ByToken(first));
-        Assert.Equal("phone", store.ByToken(second)?.Id);
+        var d = store.ByToken(second)!;
+        Assert.Equal("phone", d.Id);
         Assert.Single(store.Devices);
+
+        // A folder that already holds the new name is not taken over; the device keeps its files.
+        File.WriteAllText(Path.Combine(store.FolderOf(d), "a.txt"), "");
+        Directory.CreateDirectory(Path.Combine(dir, "root", "جديد"));
+        store.Rename(d, "جديد", true);
+        Assert.Equal("جديد", d.Name);
+        Assert.True(File.Exists(Path.Combine(store.FolderOf(d), "a.txt")));
 
         File.WriteAllText(Path.Combine(dir, "devices.json"), "{ not json");
         Assert.Empty(new Store(dir, Path.Combine(dir, "root")).Devices);
@@ -92,7 +100,7 @@ public class CoreTests
     }
 
     [Fact]
-    public async Task ResumeAtWrongOffsetGives409WithRealSize()
+    public async Task UploadResumeAtWrongOffsetGives409AndShortFreshUploadFails()
     {
         var (store, server, http) = await StartServer();
         await using var _s = server;
@@ -109,6 +117,15 @@ public class CoreTests
         var res = await http.SendAsync(req);
         Assert.Equal(HttpStatusCode.Conflict, res.StatusCode);
         Assert.Equal(3, JsonDocument.Parse(await res.Content.ReadAsStringAsync()).RootElement.GetProperty("size").GetInt64());
+
+        // A fresh upload has no id to resume by, so a body short of its announced size fails and
+        // leaves nothing behind.
+        var shortReq = new HttpRequestMessage(HttpMethod.Post, "/api/upload") { Content = new ByteArrayContent(new byte[4]) };
+        shortReq.Headers.Authorization = new("Bearer", token);
+        shortReq.Headers.Add("X-File-Name", "g.bin");
+        shortReq.Headers.Add("X-File-Size", "10");
+        Assert.False((await http.SendAsync(shortReq)).IsSuccessStatusCode);
+        Assert.Empty(Directory.GetFiles(store.FolderOf(store.ByToken(token)!)));
     }
 
     [Fact]
