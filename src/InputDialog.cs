@@ -79,10 +79,9 @@ namespace SelnoMex
                 new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Children = { ok, cancel } }
             } };
             win.Loaded += (_, __) => tb.Focus();
-            var r = win.ShowDialog();
             // An empty code is treated like cancel and returns null; codes shorter than six are
             // still returned.
-            return (r == true && !string.IsNullOrEmpty(result)) ? result : null;
+            return (win.ShowDialog() == true && !string.IsNullOrEmpty(result)) ? result : null;
         }
     }
 }

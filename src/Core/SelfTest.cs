@@ -99,23 +99,23 @@ public static class SelfTest
             // marks plus a space, so pairing only succeeds if the server strips those marks and
             // maps the digits back to ASCII.
             string codeArabic = "\u200F" + Codes.ToArabicIndic(code0) + " \u200E";
-            var wrongArabic = await client.PostAsJsonAsync("/api/pair", new { code = codeArabic, deviceName = "جهاز أرقام", deviceId = "arabic-digits", platform = "test" });
-            var wrongArabicBody = await wrongArabic.Content.ReadAsStringAsync();
-            check("pair with Arabic-Indic digits", wrongArabic.IsSuccessStatusCode, wrongArabicBody);
+            var pairArabic = await client.PostAsJsonAsync("/api/pair", new { code = codeArabic, deviceName = "جهاز أرقام", deviceId = "arabic-digits", platform = "test" });
+            var pairArabicBody = await pairArabic.Content.ReadAsStringAsync();
+            check("pair with Arabic-Indic digits", pairArabic.IsSuccessStatusCode, pairArabicBody);
             // Removes the device paired with Arabic digits so the "selftest" device is the only
             // extra one and its folder checks below see just its own upload.
-            var arabicSeeded = storeA.Devices.FirstOrDefault(d => d.Id == "arabic-digits");
-            if (arabicSeeded != null) storeA.Remove(arabicSeeded);
+            var arabicDevice = storeA.Devices.FirstOrDefault(d => d.Id == "arabic-digits");
+            if (arabicDevice != null) storeA.Remove(arabicDevice);
 
             // Reads the code again after the Arabic pairing, since the single-use rule below
             // implies a successful pairing replaces the code.
             var code1 = serverA.Code;
             var pair = await client.PostAsJsonAsync("/api/pair", new { code = code1, deviceName = "جهاز تجربة", deviceId = "selftest", platform = "test" });
-            var pairOut = pair; var pairBody = await pairOut.Content.ReadAsStringAsync();
+            var pairBody = await pair.Content.ReadAsStringAsync();
             var obj = JsonDocument.Parse(pairBody).RootElement;
             // A missing token fails this check, but GetProperty on the next line then throws and
             // ends the run through the catch block.
-            check("v1 pair", pairOut.IsSuccessStatusCode && obj.TryGetProperty("token", out _));
+            check("v1 pair", pair.IsSuccessStatusCode && obj.TryGetProperty("token", out _));
             var token = obj.GetProperty("token").GetString()!;
 
             // v1 upload with Arabic-script name and odd characters.

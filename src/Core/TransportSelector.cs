@@ -141,7 +141,7 @@ public static class Usb
     /// Tethered phone links: (phone address, our address).
     public static List<(string host, string self)> Links()
     {
-        var keep = new List<(string, string)>();
+        var links = new List<(string, string)>();
         try
         {
             // Any enumeration failure yields the links collected so far rather than throwing.
@@ -162,13 +162,13 @@ public static class Usb
                 // An interface counts only with both an IPv4 address and an IPv4 gateway. The
                 // gateway is taken as the phone's address.
                 if (self != null && gate != null)
-                    keep.Add((gate.ToString(), self.ToString()));
+                    links.Add((gate.ToString(), self.ToString()));
             }
         }
         catch
         {
         }
-        return keep;
+        return links;
     }
 
     public static bool Present => Links().Count > 0;
